@@ -348,8 +348,10 @@ namespace PSOBBLauncher
 
         private void AddToUpdateList(string oldfile_info, string newfile_byte)
         {
-
-            更新文件列表.Items.Add((object)(oldfile_info + " 大小: " + newfile_byte));
+            this.Invoke(new Action(() =>
+            {
+                更新文件列表.Items.Add((object)(oldfile_info + " 大小: " + newfile_byte));
+            }));
         }
 
         private void UpdateProgress(double progress)
