@@ -44,12 +44,7 @@ namespace PSOBBupdate.Tests
             }
             string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Substring(1);
             HttpListenerResponse response = context.Response;
-            byte[] body;
-            lock (Files)
-            {
-                Files.TryGetValue(path, out body);
-            }
-            if (body == null)
+            if (!Files.TryGetValue(path, out byte[] body))
             {
                 response.StatusCode = 404;
                 response.Close();
