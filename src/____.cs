@@ -87,7 +87,7 @@ namespace PSOBBLauncher
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL);
-                request.Headers.Add("Accept-Encoding", "gzip, deflate");
+                request.Headers.Add("Accept-Encoding", "identity");
                 request.AllowAutoRedirect = true;
                 request.Timeout = 30000;
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 
@@ -8,6 +10,7 @@ namespace PSOBBupdate.Tests
     /// <summary>
     /// A static update server on 127.0.0.1 for the tests: HEAD and GET of the files it holds,
     /// by their paths under its root, with Content-Length and Last-Modified, and 404 for the rest.
+    /// A GET that accepts gzip gets the body gzipped.
     /// </summary>
     sealed class UpdateServer : IDisposable
     {
@@ -49,6 +52,16 @@ namespace PSOBBupdate.Tests
                 response.StatusCode = 404;
                 response.Close();
                 return;
+            }
+            if (context.Request.HttpMethod == "GET" && (context.Request.Headers["Accept-Encoding"] ?? "").Contains("gzip"))
+            {
+                MemoryStream zipped = new MemoryStream();
+                using (GZipStream gzip = new GZipStream(zipped, CompressionMode.Compress))
+                {
+                    gzip.Write(body, 0, body.Length);
+                }
+                body = zipped.ToArray();
+                response.AddHeader("Content-Encoding", "gzip");
             }
             response.ContentLength64 = body.Length;
             response.AddHeader("Last-Modified", LastModified.ToString("R"));
