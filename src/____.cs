@@ -46,6 +46,7 @@ namespace PSOBBLauncher
             Rectangle rect = new Rectangle(0, 0, Width, Height);
             FormPath = GetRoundedRectPath(rect, 10);
             Region = new Region(FormPath);
+            FormPath.Dispose();
         }
 
         private GraphicsPath GetRoundedRectPath(Rectangle rect, int radius)
@@ -238,7 +239,7 @@ namespace PSOBBLauncher
                             // 删除旧文件并替换
                             if (File.Exists(LocalFile))
                             {
-                                File.Replace(newFile, LocalFile, "");
+                                File.Replace(newFile, LocalFile, null);
                             }
                             else
                             {
