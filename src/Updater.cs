@@ -12,7 +12,7 @@ using System.Drawing.Drawing2D;
 namespace PSOBBLauncher
 {
     /// <summary>
-    /// [#184]更新程序
+    /// 更新程序
     /// </summary>
     public partial class 更新程序 : Form
     {
