@@ -226,7 +226,7 @@ namespace PSOBBLauncher
                                     prog.Value = (int)totalDownloadedByte;
 
                                 }
-                                float currentProgress = (float)totalDownloadedByte / (float)contentLength * 100;
+                                float currentProgress = (float)totalDownloadedByte / contentLength * 100;
                                 label.Text = $"目标文件: {LocalFile}\n" + $"当前进度: {currentProgress:F2}% ({downloaded_count}/{size})";
                                 Application.DoEvents();
                                 osize = stream.Read(by, 0, by.Length);
@@ -351,7 +351,7 @@ namespace PSOBBLauncher
         {
             this.Invoke(new Action(() =>
             {
-                更新文件列表.Items.Add((object)(oldfile_info + " 大小: " + newfile_byte));
+                更新文件列表.Items.Add(oldfile_info + " 大小: " + newfile_byte);
             }));
         }
 
