@@ -42,16 +42,14 @@ namespace PSOBBLauncher
         /// </summary>
         public void SetWindowRegion()
         {
-            GraphicsPath FormPath;
             Rectangle rect = new Rectangle(0, 0, Width, Height);
-            FormPath = GetRoundedRectPath(rect, 10);
+            GraphicsPath FormPath = GetRoundedRectPath(rect, 10);
             Region = new Region(FormPath);
             FormPath.Dispose();
         }
 
-        private GraphicsPath GetRoundedRectPath(Rectangle rect, int radius)
+        private GraphicsPath GetRoundedRectPath(Rectangle rect, int diameter)
         {
-            int diameter = radius;
             Rectangle arcRect = new Rectangle(rect.Location, new Size(diameter, diameter));
             GraphicsPath path = new GraphicsPath();
 
