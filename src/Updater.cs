@@ -212,13 +212,13 @@ namespace PSOBBLauncher
                         using (Stream fileStream = new FileStream(newFile, FileMode.Create))
                         {
                             long totalDownloadedByte = 0;
-                            byte[] by = new byte[2048];
-                            int osize = stream.Read(by, 0, by.Length);
+                            byte[] buffer = new byte[2048];
+                            int bytesRead = stream.Read(buffer, 0, buffer.Length);
 
-                            while (osize > 0)
+                            while (bytesRead > 0)
                             {
-                                totalDownloadedByte += osize;
-                                fileStream.Write(by, 0, osize);
+                                totalDownloadedByte += bytesRead;
+                                fileStream.Write(buffer, 0, bytesRead);
                                 if (prog != null)
                                 {
                                     prog.Value = (int)totalDownloadedByte;
@@ -227,7 +227,7 @@ namespace PSOBBLauncher
                                 float currentProgress = (float)totalDownloadedByte / contentLength * 100;
                                 label.Text = $"目标文件: {LocalFile}\n" + $"当前进度: {currentProgress:F2}% ({downloaded_count}/{size})";
                                 Application.DoEvents();
-                                osize = stream.Read(by, 0, by.Length);
+                                bytesRead = stream.Read(buffer, 0, buffer.Length);
                             }
                         }
 
