@@ -80,9 +80,6 @@ namespace PSOBBLauncher
         /// <returns></returns>
         public bool HttpDownloadSync(string URL, string LocalFile, int idx, int total)
         {
-            long totalDownloadedByte;
-            long totalBytes;
-
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL);
@@ -92,8 +89,8 @@ namespace PSOBBLauncher
 
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    totalBytes = response.ContentLength;
-                    totalDownloadedByte = 0;
+                    long totalBytes = response.ContentLength;
+                    long totalDownloadedByte = 0;
 
                     string directory = Path.GetDirectoryName(LocalFile);
                     if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
