@@ -295,10 +295,8 @@ namespace PSOBBLauncher
                     AddToUpdateList(oldfile_info, ToolUtils.ToolUtil.GetFileSizeFromWeb(newfile_info));
                     return i;
                 }
-                FileInfo f = new FileInfo(oldfile_info);
-                DateTime oldfile_time = f.LastWriteTime;
-                DateTime newfile_time;
-                if (ToolUtils.ToolUtil.CompareFileSizeAndTime(oldfile_info, newfile_info, out newfile_time))
+                DateTime oldfile_time = new FileInfo(oldfile_info).LastWriteTime;
+                if (ToolUtils.ToolUtil.CompareFileSizeAndTime(oldfile_info, newfile_info, out DateTime newfile_time))
                 {
                     if (oldfile_time <= newfile_time)
                     {
